@@ -248,6 +248,8 @@ public partial class App : Application
                 MessageBox.Show("Could not read manager-config.json:\n" + ex.Message + "\n\nThe manager will open empty.",
                     "VallaVo", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
+        // The build status tooltip names the file that was read.
+        ManagerBuild.ConfigPath = ConfigPath;
 
         _win = new MainWindow();
         // Snapshot runs keep the default shutdown mode and never get the tray, monitor or

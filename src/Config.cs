@@ -10,6 +10,9 @@ namespace VallaVo.Manager;
 /// <summary>
 /// Settings for the whole suite. An optional per-machine profile can replace individual sections
 /// after loading.
+/// The station, launch groups and services shown by the manager. Any field
+/// may be omitted. Load order: a manager-config.json next to the exe wins,
+/// else the one in %LOCALAPPDATA%\VallaVo Manager\.
 /// </summary>
 public sealed class SuiteConfig
 {
@@ -31,6 +34,8 @@ public sealed class SuiteConfig
 
     public PlantConfig? Plant { get; set; }
 
+    /// Optional — in-app updater config. Absent → no catalog fetch and no
+    /// update count on the Updates button.
     public UpdatesConfig? Updates { get; set; }
 
     public string? TomorrowLogUrl { get; set; }
@@ -73,7 +78,8 @@ public sealed class SuiteConfig
         // The file beside the executable wins. If neither file exists, the per-user path is still
         // returned, so the caller gets a usable location.
         configPath = candidates.FirstOrDefault(File.Exists) ?? candidates[1];
-        // A missing file gives all defaults, with Resolution left as None.
+        // A missing file gives all defaults, with Resolution left as None. Unreadable or malformed
+        // JSON throws to the caller.
         if (!File.Exists(configPath))
             return new SuiteConfig();
 
@@ -132,6 +138,7 @@ public sealed class UpdatesConfig
     public string? WorkDir { get; set; }
 }
 
+/// Per-package install detection (uninstall key or install folder).
 public sealed class PkgDetect
 {
     public string Package { get; set; } = "";
@@ -152,6 +159,9 @@ public sealed class PkgDetect
 
 public sealed class StationInfo
 {
+    /// <summary>
+    /// BuildUi checks for this "—" to show the generic footer tag.
+    /// </summary>
     public string Call { get; set; } = "—";
     public string City { get; set; } = "";
     public string Frequency { get; set; } = "";
@@ -165,24 +175,28 @@ public sealed class AppGroup
     public List<AppDef> Apps { get; set; } = new();
 }
 
+/// Three ways to launch, first match wins: Href (URLs opened in the
+/// browser), Exe (native programs), Port (engines or local web apps).
 public sealed class AppDef
 {
     public string Name { get; set; } = "";
     public string Desc { get; set; } = "";
+    // --- Port launch (engines & local web apps) ---
     public int? Port { get; set; }
     public string? Host { get; set; }
-    public string? Path { get; set; }
-    public string? Vbs { get; set; }
+    public string? Path { get; set; }          // page inside the service
+    public string? Vbs { get; set; }           // service launcher (start if down)
     public JevServeDef? JevServe { get; set; }
-    public string? Profile { get; set; }
+    public string? Profile { get; set; }       // profile folder name under app-profiles;
 
     /// <summary>Chromium --user-data-dir override (supports [DBPATH]).</summary>
-    public string? ProfileDir { get; set; }
-    public string? Size { get; set; }
+    public string? ProfileDir { get; set; }    // …or a complete path
+    public string? Size { get; set; }          // e.g. "1280x800"
     public bool Fullscreen { get; set; }
-    public bool Single { get; set; }
-    public string? Href { get; set; }
-    public string? Exe { get; set; }
+    public bool Single { get; set; }           // refuse if one is already running
+    // --- Direct launch ---
+    public string? Href { get; set; }          // open a URL in the default browser
+    public string? Exe { get; set; }           // path to a .exe, started directly
     public string? Window { get; set; }
     public string? Args { get; set; }
 }
@@ -192,6 +206,9 @@ public sealed class ServiceDef
     public string Name { get; set; } = "";
     public int Port { get; set; }
     public string? Host { get; set; }
+    /// <summary>
+    /// The first service with a StatusUrl is polled as the engine for on-air state and now-playing.
+    /// </summary>
     public string? StatusUrl { get; set; }
     public string? VersionUrl { get; set; }
     public string? Machine { get; set; }

@@ -2,6 +2,12 @@ using System.Net.Http;
 
 namespace VallaVo.Manager;
 
+/// <summary>A whitelisted command, or a Claude task.</summary>
+public enum DispatchKind { Command, Claude }
+
+/// <summary>How the hub answered one send (see <see cref="HubDispatch.Interpret"/>).</summary>
+public enum HubVerdict { Queued, Guarded, Denied, Rejected, BadRequest, Unexpected, NoAnswer }
+
 /// <summary>
 /// Phase W6: one dispatch a human has <b>filled in and reviewed</b>. Exactly one human action
 /// makes one request: <c>POST /api/agent/&lt;id&gt;/command</c> carrying

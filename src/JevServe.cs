@@ -17,6 +17,15 @@ public sealed class JevServeDef
     public string? CredentialFile { get; set; }
 }
 
+/// <summary>Which start a library gets (see <see cref="LibraryStart.Route"/>).</summary>
+public enum StartRoute { None, JevServe, Vbs }
+
+/// <summary>What a plan starts: nothing, jev-serve, or a bare node server.js.</summary>
+public enum LibraryStartKind { Refused, JevServe, KeylessFallback }
+
+/// <summary>What a start came to (see <see cref="LibraryStart.ReadReport"/>).</summary>
+public enum LibraryStartOutcome { Refused, Failed, KeyUnknown, Started, StartedWithoutKey }
+
 /// <summary>
 /// The plan for launching the configured wrapper. It describes the process without creating one,
 /// so its arguments and credential requirement can be tested deterministically.

@@ -30,6 +30,9 @@ public partial class MainWindow : Window
     /// reads it, so the two must be rebuilt together.
     /// </summary>
     private readonly List<(ServiceDef Svc, Ellipse Dot, TextBlock State)> _rows = new();
+    /// <summary>A keyless or unconfirmed library start, by port, while its note still holds.</summary>
+    private readonly Dictionary<int, KeylessStartNote> _startNotes = new();
+    private StudioControlWindow? _control;
 
     public MainWindow()
     {
@@ -70,25 +73,81 @@ public partial class MainWindow : Window
         else if (App.SnapshotUpdatesPath != null)
         {
             // Open Updates, wait for its first load, let layout settle, capture.
-            var trace = Path.Combine(Path.GetTempPath(), "bcm-trace.log");
-            // Trace write failures are swallowed so logging can never stop the capture.
-            void T(string s) { try { File.AppendAllText(trace, $"{DateTime.Now:HH:mm:ss.fff} {s}\n"); } catch { } }
-            try
+            await CaptureAsync("updates", App.SnapshotUpdatesPath, async T =>
             {
-                T("updates-snapshot branch, path=" + App.SnapshotUpdatesPath);
                 var uw = new UpdatesWindow(_cfg) { Owner = this };
                 uw.Show();
                 T("updates window shown");
                 await uw.FirstLoadTask;
                 T("first load complete");
-                await Task.Delay(700);
-                Snap.Save(uw, App.SnapshotUpdatesPath);
-                T("saved");
-            }
-            catch (Exception ex) { T("FAILED: " + ex); }
-            // Shuts down whether the capture succeeded or failed.
-            Application.Current.Shutdown();
+                return uw;
+            });
         }
+        else if (App.SnapshotBuildPath != null)
+        {
+            await CaptureAsync("build", App.SnapshotBuildPath, async T =>
+            {
+                var bw = new BuildStatusWindow(_cfg) { Owner = this };
+                bw.Show();
+                await bw.FirstLoadTask;
+                T("first load complete");
+                return bw;
+            });
+        }
+        else if (App.SnapshotSettingsPath != null)
+        {
+            await CaptureAsync("settings", App.SnapshotSettingsPath, async T =>
+            {
+                var sw = new ManagerSettingsWindow(_configPath) { Owner = this };
+                sw.Show();
+                foreach (var edit in App.SnapshotSettingsEdits)
+                {
+                    // path=value, split at the first '='; an edit that names no field is traced.
+                    var eq = edit.IndexOf('=');
+                    if (eq <= 0 || !sw.TypeInto(edit[..eq], edit[(eq + 1)..])) T("settings-edit names no field: " + edit);
+                }
+                await sw.RemoteLoaded;
+                T("library reads complete");
+                if (!string.IsNullOrEmpty(App.SnapshotSettingsScroll)) sw.ScrollTo(App.SnapshotSettingsScroll);
+                return sw;
+            });
+        }
+        else if (App.SnapshotControlPath != null)
+        {
+            await CaptureAsync("control", App.SnapshotControlPath, async T =>
+            {
+                var cw = new StudioControlWindow(_cfg) { Owner = this };
+                cw.Show();
+                await cw.FirstLoadTask;
+                T("first load complete");
+                if (App.ControlScriptPath != null)
+                    foreach (var line in File.ReadAllLines(App.ControlScriptPath).Where(l => l.Trim().Length > 0))
+                        if (await cw.RunScriptLineAsync(line.Trim()) is { } why) T($"control-script '{line.Trim()}': {why}");
+                return cw;
+            });
+        }
+    }
+
+    /// <summary>
+    /// One snapshot run: open the window, let layout settle, capture it, and shut down whether the
+    /// capture succeeded or failed. Each step is traced to bcm-trace.log.
+    /// </summary>
+    private static async Task CaptureAsync(string what, string path, Func<Action<string>, Task<Window>> open)
+    {
+        var trace = Path.Combine(Path.GetTempPath(), "bcm-trace.log");
+        // Trace write failures are swallowed so logging can never stop the capture.
+        void T(string s) { try { File.AppendAllText(trace, $"{DateTime.Now:HH:mm:ss.fff} {s}\n"); } catch { } }
+        try
+        {
+            T($"{what}-snapshot branch, path=" + path);
+            var w = await open(T);
+            await Task.Delay(700);
+            Snap.Save(w, path);
+            T("saved");
+        }
+        catch (Exception ex) { T("FAILED: " + ex); }
+        // Shuts down whether the capture succeeded or failed.
+        Application.Current.Shutdown();
     }
 
     /// Shows the count of updates the catalog can offer on the Updates button.
@@ -111,17 +170,9 @@ public partial class MainWindow : Window
     // ---- Config ---------------------------------------------------------
     private void LoadConfig()
     {
-        try
-        {
-            _cfg = SuiteConfig.Load(out _configPath);
-        }
-        catch (Exception ex)
-        {
-            // Settings opens this path only if the file exists there.
-            _configPath = Path.Combine(AppContext.BaseDirectory, "manager-config.json");
-            MessageBox.Show(this, $"Could not read manager-config.json:\n{ex.Message}\n\nThe manager will open empty.",
-                "VallaVo", MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
+        // App.OnStartup has read the file (or --config FILE) and said so when it could not.
+        _cfg = App.Config;
+        _configPath = App.ConfigPath;
     }
 
     private void BuildUi()
@@ -249,10 +300,29 @@ public partial class MainWindow : Window
         // Start the service if it is not already listening.
         if (!await PortUpAsync(port))
         {
-            // The launcher runs only if its file exists. The wait below happens either way, in
-            // case the service is starting by itself.
-            if (!string.IsNullOrEmpty(app.Vbs) && File.Exists(app.Vbs))
-                Process.Start(new ProcessStartInfo("wscript.exe", $"\"{app.Vbs}\"") { UseShellExecute = true });
+            switch (LibraryStart.Route(app.Vbs, app.JevServe, remote: !string.IsNullOrWhiteSpace(app.Host)))
+            {
+                case StartRoute.JevServe:
+                    var report = await LibraryStart.RunAsync(LibraryStart.Plan(app.JevServe, LibraryStart.IsElevated()));
+                    if (report.Outcome is LibraryStartOutcome.Refused or LibraryStartOutcome.Failed)
+                    {
+                        MessageBox.Show(this, $"{app.Name} was not started.\n\n{report.Detail}",
+                            "VallaVo", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                    if (report.NotConfirmedKeyed)
+                    {
+                        var at = DateTime.Now;
+                        _startNotes[port] = new KeylessStartNote { Pid = report.Pid, At = at, Text = report.RowNote(at) };
+                        MessageBox.Show(this, report.KeyWarning(app.Name), "VallaVo", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
+                    break;
+                // The launcher runs only if its file exists. The wait below happens either way, in
+                // case the service is starting by itself.
+                case StartRoute.Vbs when File.Exists(app.Vbs):
+                    Process.Start(new ProcessStartInfo("wscript.exe", $"\"{app.Vbs}\"") { UseShellExecute = true });
+                    break;
+            }
             // Up to 40 checks with 500 ms pauses. That is at least 20 s of waiting, plus up to 800
             // ms per refused check.
             for (int i = 0; i < 40 && !await PortUpAsync(port); i++) await Task.Delay(500);
@@ -363,6 +433,16 @@ public partial class MainWindow : Window
             dot.Fill = (Brush)FindResource(up ? "GoodBrush" : "CritBrush");
             state.Text = up ? "running" : "down";
             state.Foreground = (Brush)FindResource(up ? "GoodBrush" : "CritBrush");
+            // A start that did not confirm its key keeps its note on the row while it holds.
+            if (_startNotes.TryGetValue(svc.Port, out var note))
+            {
+                if (note.StillTrue(up, LibraryStart.IsNodeAlive))
+                {
+                    state.Text += " · " + note.Text;
+                    state.Foreground = (Brush)FindResource("WarnBrush");
+                }
+                else _startNotes.Remove(svc.Port);
+            }
         }
 
         // Only the first service with a StatusUrl is treated as the engine.
@@ -420,17 +500,51 @@ public partial class MainWindow : Window
     // ---- Chrome ---------------------------------------------------------
     private void OnMinimize(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     private void OnClose(object sender, RoutedEventArgs e) => Close();
+
+    /// <summary>
+    /// In a live run the tray keeps the Manager running: closing the dashboard hides it. A snapshot
+    /// run, or a real quit, closes as before.
+    /// </summary>
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        if (App.Monitor != null && !App.Quitting)
+        {
+            e.Cancel = true;
+            ((App)Application.Current).HideDashboard();
+        }
+        base.OnClosing(e);
+    }
+
     private void OnOpenConfig(object sender, RoutedEventArgs e)
     {
-        // Does nothing when no config file exists yet.
-        if (File.Exists(_configPath))
-            Process.Start(new ProcessStartInfo("notepad.exe", $"\"{_configPath}\"") { UseShellExecute = true });
+        // A file that does not exist yet opens as an empty document; Save creates it.
+        ShowOwned(new ManagerSettingsWindow(_configPath));
     }
-    private void OnOpenUpdates(object sender, RoutedEventArgs e)
+    private void OnOpenUpdates(object sender, RoutedEventArgs e) => OpenUpdatesWindow();
+
+    public void OpenUpdatesWindow()
     {
-        var win = new UpdatesWindow(_cfg) { Owner = this };
+        var win = new UpdatesWindow(_cfg);
         // Recounts after the Updates window closes, since installs may have changed.
         win.Closed += (_, _) => _ = UpdateBadgeAsync();
-        win.Show();
+        ShowOwned(win);
+    }
+
+    public void OpenBuildStatusWindow() => ShowOwned(new BuildStatusWindow(_cfg));
+
+    /// <summary>One Studio Control window at a time: a second request brings the open one forward.</summary>
+    public void OpenStudioControlWindow()
+    {
+        if (_control != null) { _control.Activate(); return; }
+        _control = new StudioControlWindow(_cfg);
+        _control.Closed += (_, _) => _control = null;
+        ShowOwned(_control);
+    }
+
+    /// <summary>Owned by the dashboard once it has been shown (a tray start may not have shown it).</summary>
+    private void ShowOwned(Window w)
+    {
+        if (IsVisible || IsLoaded) w.Owner = this;
+        w.Show();
     }
 }

@@ -715,7 +715,7 @@ public partial class ManagerSettingsWindow : Window
         return card;
     }
 
-    static Border Card(string title)
+    internal static Border Card(string title)
     {
         var card = new Border
         {
@@ -732,7 +732,7 @@ public partial class ManagerSettingsWindow : Window
         return card;
     }
 
-    static TextBlock T(string text, double size, string brush, FontWeight? weight = null, bool mono = false, double top = 2)
+    internal static TextBlock T(string text, double size, string brush, FontWeight? weight = null, bool mono = false, double top = 2)
     {
         var t = new TextBlock
         {

@@ -8,6 +8,12 @@ namespace VallaVo.Manager;
 // when something has CHANGED that a human actually needs to know, and then not again for
 // a while.
 
+/// <summary>How bad a finding is. Worse levels compare higher: SuiteReading.Worst relies on the order.</summary>
+public enum NotifyLevel { Ok, Info, Warn, Critical }
+
+/// <summary>What clicking a notification opens.</summary>
+public enum NotifyAction { OpenDashboard, OpenUpdates }
+
 /// <summary>One thing worth telling a human about, identified by a STABLE key so the same
 /// problem does not page twenty times while nothing has changed. <c>Level</c> is separate
 /// from <c>State</c>: a service <i>going away</i> is the notable part, not the steady sick.</summary>

@@ -20,11 +20,11 @@ public static class PlantRegistryProbe
     public static string FullUrl(SuiteConfig cfg) => MachineRegistry.LibraryOrigin(cfg) + "/api/plant/machines";
 
     /// <summary>
-    /// Whether a new read is due: after a good reading once <paramref name="every"/> has passed,
-    /// after a failed one once <paramref name="retry"/> has passed. Pure.
+    /// Whether a new read is due: after a good reading once <paramref name="basic"/> has passed,
+    /// after a failed one once <paramref name="backoff"/> has passed. Pure.
     /// </summary>
-    public static bool Due(DateTime? lastAt, bool lastOk, DateTime now, TimeSpan every, TimeSpan retry)
-        => lastAt == null || now - lastAt.Value >= (lastOk ? every : retry);
+    public static bool Due(DateTime? lastAt, bool lastOk, DateTime now, TimeSpan basic, TimeSpan backoff)
+        => lastAt == null || now - lastAt.Value >= (lastOk ? basic : backoff);
 
     /// <summary>One read. Never throws; the record carries the reason.</summary>
     public static async Task<PlantRegistryReading> ReadAsync(HttpClient http, string url)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace VallaVo.Manager;
 

@@ -16,7 +16,7 @@ namespace VallaVo.Manager;
 /// for the service that exposes one, the engine status feed. Readings are
 /// published on the dispatcher thread.
 /// </summary>
-public sealed class SuiteMonitor
+public sealed partial class SuiteMonitor
 {
     private readonly SuiteConfig _cfg;
     /// <summary>
@@ -130,7 +130,7 @@ public sealed class SuiteMonitor
     /// A missing, zero or negative PollSeconds gives 20 s. Example: 0 → 20, 45 → 45.
     /// </summary>
     private static int PlantIntervalSeconds(SuiteConfig cfg) =>
-        (cfg.Plant?.PollSeconds ?? 0) > 0 ? cfg.Plant!.PollSeconds : 20;
+        (cfg.Plant?.PollSeconds ?? 0) > 0 ? cfg.Plant!.PollSeconds!.Value : 20;
 
     public void Start()
     {
@@ -252,7 +252,10 @@ public sealed class SuiteMonitor
             {
                 _tomorrowAt = System.DateTime.Now;
                 var tomorrowUrl = TomorrowLogProbe.UrlFor(_cfg);
-                tomorrowRead = Task.Run(() => TomorrowLogProbe.ReadAsync(_http, tomorrowUrl));
+                // --demo CASE: the emulator's fixtures stand in for this read and the two below.
+                tomorrowRead = App.DemoCase is { } demo
+                    ? Task.FromResult(TomorrowLogProbe.Demo(demo, System.DateTime.Now))
+                    : Task.Run(() => TomorrowLogProbe.ReadAsync(_http, tomorrowUrl));
             }
 
             // Traffic readiness: its own 60 s cadence.
@@ -273,7 +276,9 @@ public sealed class SuiteMonitor
                 // setting counts as false.
                 LogDiffReading.AirIsCritical = _cfg.LogDiffAirCritical ?? false;
                 var logDiffUrl = LogDiffProbe.UrlFor(_cfg);
-                logDiffRead = Task.Run(() => LogDiffProbe.ReadAsync(_http, logDiffUrl));
+                logDiffRead = App.DemoCase is { } demo
+                    ? Task.FromResult(LogDiffProbe.Demo(demo, System.DateTime.Now))
+                    : Task.Run(() => LogDiffProbe.ReadAsync(_http, logDiffUrl));
             }
 
             // Log integrity: its own 60 s cadence.
@@ -282,7 +287,9 @@ public sealed class SuiteMonitor
             {
                 _integrityAt = System.DateTime.Now;
                 var integrityUrl = LogIntegrityProbe.UrlFor(_cfg);
-                integrityRead = Task.Run(() => LogIntegrityProbe.ReadAsync(_http, integrityUrl));
+                integrityRead = App.DemoCase is { } demo
+                    ? Task.FromResult(LogIntegrityProbe.Demo(demo, System.DateTime.Now))
+                    : Task.Run(() => LogIntegrityProbe.ReadAsync(_http, integrityUrl));
             }
 
             var now = System.DateTime.Now;
@@ -405,46 +412,6 @@ public sealed class SuiteMonitor
         }
     }
 
-    /// <summary>Start one read task per sync service, before the port
-    /// pass, so the reads overlap it.</summary>
-    public static List<(string Name, Task<SyncReading> Read)> StartSyncReads(
-        IEnumerable<ServiceDef> services,
-        HttpClient http,
-        IReadOnlyDictionary<string, SyncReading>? previous)
-    {
-        var list = new List<(string, Task<SyncReading>)>();
-        foreach (var svc in services.Where(s => s.IsSync))
-        {
-            SyncReading? prev = null;
-            // A missing or null dictionary gives a null previous reading.
-            previous?.TryGetValue(svc.Name, out prev);
-            var capturedSvc = svc;
-            var capturedPrev = prev;
-            list.Add((
-                svc.Name,
-                Task.Run(async () =>
-                {
-                    try
-                    {
-                        // The timestamp is taken when the task runs, not when it is queued.
-                        return await SyncProbe.ReadAsync(
-                            http, capturedSvc, capturedPrev, System.DateTime.UtcNow, SyncDefaults.LedgerLines);
-                    }
-                    catch (System.Exception ex)
-                    {
-                        // A failed read is reported as unreachable.
-                        return new SyncReading
-                        {
-                            Reachable = false,
-                            AtUtc = System.DateTime.UtcNow,
-                            Error = $"read failed: {ex.Message}"
-                        };
-                    }
-                })));
-        }
-        return list;
-    }
-
     /// <summary>One service's version: a cached answer younger than the
     /// TTL, else a fresh read; when that read is not parsed, the last
     /// known answer if any.</summary>
@@ -460,7 +427,7 @@ public sealed class SuiteMonitor
         var fresh = await FetchVersionAsync(svc, _http);
         // Only a parsed answer is cached. A kept answer does not get a fresh timestamp, so every
         // pass retries until one parses.
-        if (fresh.State == ServiceVersionReading.Outcome.Parsed)
+        if (fresh.State == ServiceVersionReading.Outcome.Reported)
         {
             _versions[svc.Name] = (fresh, System.DateTime.Now);
         }
@@ -473,38 +440,6 @@ public sealed class SuiteMonitor
         // stored.
         return fresh;
     }
-
-    /// <summary>One read of a service's version endpoint, shaped: an answer
-    /// else NoEndpoint / Unreadable / NoAnswer.</summary>
-    public static async Task<ServiceVersionReading> FetchVersionAsync(ServiceDef svc, HttpClient http)
-    {
-        try
-        {
-            using var resp = await http.GetAsync(VersionUrl(svc));
-            // A 404 or 405 means the service has no version endpoint. Any other failure status
-            // means Unreadable, and an exception (refused or timed out) means NoAnswer.
-            if (resp.StatusCode == System.Net.HttpStatusCode.NotFound
-                || resp.StatusCode == System.Net.HttpStatusCode.MethodNotAllowed)
-            {
-                return new ServiceVersionReading { State = ServiceVersionReading.Outcome.NoEndpoint };
-            }
-            if (!resp.IsSuccessStatusCode)
-                return new ServiceVersionReading { State = ServiceVersionReading.Outcome.Unreadable };
-            var body = await resp.Content.ReadAsStringAsync();
-            return ServiceVersionReading.Parse(body);
-        }
-        catch
-        {
-            return new ServiceVersionReading { State = ServiceVersionReading.Outcome.NoAnswer };
-        }
-    }
-
-    /// <summary>Where one service's version is asked: the configured
-    /// version URL when set, else /api/version on its port (host-aware).</summary>
-    public static string VersionUrl(ServiceDef svc) =>
-        string.IsNullOrWhiteSpace(svc.VersionUrl)
-            ? $"http://{(string.IsNullOrWhiteSpace(svc.Host) ? "127.0.0.1" : svc.Host.Trim())}:{svc.Port}/api/version"
-            : svc.VersionUrl;
 
     /// <summary>One pass of the update probe, on its own 6-hour ticker:
     /// pull the catalog, read each present package's installed version,
@@ -554,28 +489,6 @@ public sealed class SuiteMonitor
             // The policy decides, per subject and time, whether a note passes or is held.
             var note = _policy.Consider(subject, now);
             if (note is not null) Notify?.Invoke(note);
-        }
-    }
-
-    /// <summary>TCP connect probe: 800 ms on loopback, 2.5 s to a named host
-    /// unless a timeout is given.</summary>
-    public static async Task<bool> PortUpAsync(int port, string? host = null, int timeoutMs = 0)
-    {
-        var useHost = !string.IsNullOrWhiteSpace(host);
-        // A zero or negative timeout picks the default: 800 ms for loopback, 2500 ms for a named
-        // host.
-        if (timeoutMs <= 0) timeoutMs = useHost ? 2500 : 800;
-        try
-        {
-            using var client = new TcpClient();
-            using var cts = new CancellationTokenSource(timeoutMs);
-            // A timeout cancels the connect, and the catch below turns it into false.
-            await client.ConnectAsync(useHost ? host!.Trim() : "127.0.0.1", port, cts.Token);
-            return client.Connected;
-        }
-        catch
-        {
-            return false;
         }
     }
 }

@@ -1,5 +1,11 @@
 namespace VallaVo.Manager;
 
+/// <summary>The plant board's severity scale: normal, needs a look, broken.</summary>
+public static class PlantBoard
+{
+    public enum PlantSeverity { Normal, Attention, Fault }
+}
+
 /// <summary>Everything the Management Console knows about the machines right now.</summary>
 public sealed class SuiteReading
 {

@@ -306,11 +306,18 @@ public sealed class SyncReading
 /// </summary>
 public sealed class SyncProbeResult
 {
+    /// <summary>
+    /// Left unset, both this and StatusError are null; nothing here requires exactly one of them.
+    /// </summary>
     public string? StatusJson { get; init; }
     public string? StatusError { get; init; }
     public bool PortOpen { get; init; }
     public string? LedgerJson { get; init; }
     public string? LedgerError { get; init; }
+    /// <summary>
+    /// Stays 1000 unless an object initializer sets it; init-only, so it is fixed after
+    /// construction.
+    /// </summary>
     public int LedgerRequested { get; init; } = 1000;
 }
 

@@ -199,3 +199,31 @@ public static class TrafficReadinessView
     internal static string nk(TrafficDayBrief? d) => d is null
         ? "-" : $"{d.Date}:{d.State}:{d.Markers}:{d.NoTitle}:{d.Level}";
 }
+
+/// <summary>
+/// The poll: one read of the library's traffic-readiness answer. Never throws; an error is a
+/// failed (unknown) reading that says why.
+/// </summary>
+public static class TrafficReadinessProbe
+{
+    public const string Path = "/api/traffic/readiness";
+
+    /// <summary>TrafficReadinessUrl when set (trimmed), else the library origin plus <see cref="Path"/>.</summary>
+    public static string UrlFor(SuiteConfig cfg)
+        => string.IsNullOrWhiteSpace(cfg.TrafficReadinessUrl)
+            ? MachineRegistry.LibraryOrigin(cfg) + Path
+            : cfg.TrafficReadinessUrl.Trim();
+
+    public static async Task<TrafficReadinessReading> ReadAsync(HttpClient http, string url)
+    {
+        var now = DateTime.Now;
+        try
+        {
+            using var res = await http.GetAsync(url).ConfigureAwait(false);
+            if (!res.IsSuccessStatusCode) return TrafficReadinessReading.Failed($"HTTP {(int)res.StatusCode} from the library", now);
+            return TrafficReadinessReading.Parse(await res.Content.ReadAsStringAsync().ConfigureAwait(false), now);
+        }
+        catch (TaskCanceledException) { return TrafficReadinessReading.Failed("the library did not answer in time", now); }
+        catch (Exception e) { return TrafficReadinessReading.Failed("the library is not answering (" + e.GetBaseException().Message + ")", now); }
+    }
+}
