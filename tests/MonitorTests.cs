@@ -60,6 +60,29 @@ public class MonitorTests
         Assert.Equal(NotifyLevel.Ok, closed.NotifyLevel);
     }
 
+    [Fact]
+    public async Task Sync_service_read_counts_its_failures_and_a_closed_port_reads_down()
+    {
+        var now = DateTime.UtcNow;
+        using var sync = new Listener((req, _) => req.Url!.AbsolutePath == "/api/status"
+            ? Listener.Text(200, SyncSamples.Status(now))
+            : Listener.Text(200, SyncSamples.FailedLedger(now, TimeSpan.FromMinutes(5))));
+        var svc = new ServiceDef { Name = "Sync", Kind = "sync", ApiBase = sync.Origin };
+        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
+
+        var read = await SyncProbe.ReadAsync(http, svc, null, now);
+        Assert.True(read.Answered);
+        Assert.Equal(3, read.Failures.Count);
+        Assert.All(read.Failures, f => Assert.Equal(("accuweather-wxb-3", "no-source-file", false), (f.Job, f.Reason, f.Refused)));
+        Assert.Equal(PlantBoard.PlantSeverity.Attention, read.Severity);
+        Assert.Contains(sync.Seen, s => s == "GET /api/ledger?n=1000");
+
+        var down = await SyncProbe.ReadAsync(http, new ServiceDef { Name = "Sync", Kind = "sync", ApiBase = $"http://127.0.0.1:{Listener.FreePort()}" }, read, now);
+        Assert.False(down.Reachable);
+        Assert.StartsWith("nothing is listening", down.Error);
+        Assert.Equal(read.LastContactUtc, down.LastContactUtc);
+    }
+
     static List<Notification> Consider(NotificationPolicy policy, SuiteReading r, DateTime now)
         => SuiteSubjects.From(r).Select(s => policy.Consider(s, now)).OfType<Notification>().ToList();
 

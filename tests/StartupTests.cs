@@ -58,6 +58,26 @@ public class StartupTests
         Assert.Contains("at most 600", bad.Error);
     }
 
+    [Fact]
+    public async Task Machine_registry_is_checked_before_it_is_saved_and_a_refused_save_says_why()
+    {
+        var row = MachineRegistry.RowOf(JsonNode.Parse("""{"id":"studio-a","name":"Studio A","lan":"10.0.0.300"}""")!.AsObject());
+        Assert.Equal("machine 1 (studio-a): the office LAN address is IPv4 (e.g. 10.0.0.87)", MachineRegistry.Validate([row]).Error);
+        row["lan"] = "10.0.0.21";
+        row["critical"] = "yes";
+        var (records, error) = MachineRegistry.Validate([row]);
+        Assert.Null(error);
+        Assert.Equal("""[{"id":"studio-a","name":"Studio A","lan":"10.0.0.21","critical":true}]""", records!.ToJsonString());
+
+        using var library = new Listener((_, body) => JsonNode.Parse(body)!["expectedRevision"]!.GetValue<string>() == "7"
+            ? Listener.Text(200, """{"restartNote":"the library reads it at once"}""")
+            : Listener.Text(409, """{"error":"the registry moved on to revision 7"}"""));
+        var http = new HttpClient();
+        Assert.Equal((false, "the registry moved on to revision 7"), await MachineRegistry.SaveAsync(http, library.Origin, MachineRegistry.Body("6", records)));
+        Assert.Equal((true, "the library reads it at once"), await MachineRegistry.SaveAsync(http, library.Origin, MachineRegistry.Body("7", records)));
+        Assert.Contains(library.Seen, s => s.StartsWith("PUT /api/settings/library") && s.Contains("\"plant.machines\":[{\"id\":\"studio-a\""));
+    }
+
     static string Git(string dir, params string[] args)
     {
         var psi = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
