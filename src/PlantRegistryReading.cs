@@ -48,8 +48,7 @@ public sealed class PlantRegistryReading
     }
 
     /// <summary>A string member, or "" when it is absent or not a string.</summary>
-    public static string S(JsonElement e, string name)
-        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+    public static string S(JsonElement e, string name) => J.Str(e, name);
 
     /// <summary>A whole-number member, or 0 when it is absent or not an int.</summary>
     public static int N(JsonElement e, string name)

@@ -12,7 +12,7 @@ namespace VallaVo.Manager;
 /// One release the registry publishes. Title and InstallsTo are not the registry's: they come
 /// from this desk's detection rule, so a caller holding only the release still knows them.
 /// </summary>
-public sealed class Release
+public sealed record Release
 {
     public string Package { get; init; } = "";
     public string Version { get; init; } = "";
@@ -74,14 +74,12 @@ public static class UpdatesCore
         var rows = JsonSerializer.Deserialize<List<Release>>(
             await res.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false), JsonOpts) ?? new();
         // The desk's own rule travels with each release: its title and where a zip goes.
-        return rows.Select(r => With(r, RuleFor(cfg, r.Package))).ToList();
+        return rows.Select(r =>
+        {
+            var rule = RuleFor(cfg, r.Package);
+            return r with { Title = rule?.Title, InstallsTo = rule?.InstallsTo };
+        }).ToList();
     }
-
-    static Release With(Release r, PkgDetect? rule) => new()
-    {
-        Package = r.Package, Version = r.Version, Channel = r.Channel, SizeBytes = r.SizeBytes,
-        Url = r.Url, Notes = r.Notes, Sha256 = r.Sha256, Title = rule?.Title, InstallsTo = rule?.InstallsTo,
-    };
 
     public static PkgDetect? RuleFor(UpdatesConfig? cfg, string pkg)
         => cfg?.Packages.FirstOrDefault(p => p.Package == pkg);
