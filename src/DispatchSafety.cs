@@ -183,7 +183,8 @@ public sealed class DispatchFlow
         }
 
         Now = Stage.Sending;
-        return (Pending with { Force = true }, null);
+        Pending = Pending with { Force = true };
+        return (Pending, null);
     }
 
     public void Answered(HubAnswer a, DateTime now)

@@ -522,21 +522,22 @@ public partial class MainWindow : Window
     }
     private void OnOpenUpdates(object sender, RoutedEventArgs e) => OpenUpdatesWindow();
 
+    // The openers read App's config: a tray start calls them on a dashboard that never loaded.
     public void OpenUpdatesWindow()
     {
-        var win = new UpdatesWindow(_cfg);
+        var win = new UpdatesWindow(App.Config);
         // Recounts after the Updates window closes, since installs may have changed.
         win.Closed += (_, _) => _ = UpdateBadgeAsync();
         ShowOwned(win);
     }
 
-    public void OpenBuildStatusWindow() => ShowOwned(new BuildStatusWindow(_cfg));
+    public void OpenBuildStatusWindow() => ShowOwned(new BuildStatusWindow(App.Config));
 
     /// <summary>One Studio Control window at a time: a second request brings the open one forward.</summary>
     public void OpenStudioControlWindow()
     {
         if (_control != null) { _control.Activate(); return; }
-        _control = new StudioControlWindow(_cfg);
+        _control = new StudioControlWindow(App.Config);
         _control.Closed += (_, _) => _control = null;
         ShowOwned(_control);
     }

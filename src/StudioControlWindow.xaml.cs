@@ -85,7 +85,8 @@ public partial class StudioControlWindow : Window
     private void Paint()
     {
         var s = _doc;
-        HubText.Text = $"read from {_stateUrl} at {DateTime.Now:HH:mm:ss} · every {_poll.Interval.TotalSeconds:0} s";
+        HubText.Text = $"read from {_stateUrl} at {DateTime.Now:HH:mm:ss} · every {_poll.Interval.TotalSeconds:0} s"
+            + "\n" + HubDispatch.TokenStatus(HubDispatch.TokenFile(_cfg), out _);
         Host.Children.Clear();
         if (!s.Ok)
         {

@@ -237,9 +237,7 @@ public sealed partial class SuiteMonitor
         _busy = true;
         try
         {
-            // Update verdicts come from the 6-hour check, so each new reading copies them forward.
-            var r = new SuiteReading { UpdatesChecked = Latest.UpdatesChecked };
-            r.Updates.AddRange(Latest.Updates);
+            var r = new SuiteReading();
 
             // Started before the sequential port loop so the sync reads overlap it.
             var syncReads = StartSyncReads(_cfg.Services, _http, _syncPrev);
@@ -399,6 +397,11 @@ public sealed partial class SuiteMonitor
             r.Drift = _drift;
 
             r.Plant = _plantReading;
+
+            // Update verdicts come from the 6-hour check. Each new reading copies them forward just
+            // before it is published, so a check that ended during this pass is kept.
+            r.UpdatesChecked = Latest.UpdatesChecked;
+            r.Updates.AddRange(Latest.Updates);
 
             // Latest is replaced, not mutated, so a handler holding the previous reading keeps a
             // consistent snapshot.

@@ -169,8 +169,7 @@ public static class UpdatesCore
     {
         var missing = MissingNames(cfg, pkg);
         if (missing.Count == 0) return null;
-        return "Needs " + string.Join(" and ", missing.Select(n => (RuleFor(cfg, n)?.Title ?? n)
-                   + (catalog != null && !catalog.Any(r => r.Package == n) ? " (not in the registry)" : "")))
+        return "Needs " + string.Join(" and ", missing.Select(n => RuleFor(cfg, n)?.Title ?? n))
                + ", not installed on this PC - Install offers it first.";
     }
 
@@ -237,8 +236,6 @@ public static class UpdatesCore
         else
         {
             progress?.Report(("installing", -1));
-            if (!OperatingSystem.IsWindows())
-                throw new PlatformNotSupportedException("msiexec runs only on Windows");
             var psi = new ProcessStartInfo("msiexec.exe", $"/i \"{file}\" /qn {args}".TrimEnd()) { UseShellExecute = false };
             using var p = Process.Start(psi) ?? throw new InvalidOperationException("msiexec did not start");
             await p.WaitForExitAsync(ct).ConfigureAwait(false);

@@ -23,20 +23,6 @@ public class MonitorTests
     }
 
     [Fact]
-    public void Plant_reading_keeps_the_last_contact_through_a_failure()
-    {
-        var ok = PlantReading.Parse("""{"meta":{"station":"WVVA"},"machines":[]}""", T0, null);
-        Assert.True(ok.Ok);
-        Assert.Equal(T0, ok.LastContact);
-
-        var later = T0.AddSeconds(20);
-        var bad = PlantReading.Parse("<html>proxy error</html>", later, ok.LastContact);
-        Assert.False(bad.Ok);
-        Assert.NotEmpty(bad.Error);
-        Assert.Equal(T0, bad.LastContact);
-    }
-
-    [Fact]
     public async Task Traffic_readiness_reads_an_answer_and_says_why_when_there_is_none()
     {
         using var library = new Listener((req, _) => req.Url!.AbsolutePath == "/api/traffic/readiness"

@@ -109,10 +109,15 @@ public class StartupTests
         reading.Services["Library"] = true;
         reading.Versions["Library"] = ServiceVersionReading.Parse(Version(older));
         reading.Services["Traffic"] = false;
-        var services = new[] { "Engine", "Library", "Traffic" }.Select(n => new ServiceDef { Name = n, Port = 1 });
+        // On another host master is not read here: its own "same" holds only if it started after its commit.
+        reading.Services["Remote"] = reading.Services["Early"] = true;
+        reading.Versions["Remote"] = ServiceVersionReading.Parse(Version(tip).Replace("}", ",\"startedBeforeCommit\":false}"));
+        reading.Versions["Early"] = ServiceVersionReading.Parse(Version(tip).Replace("}", ",\"startedBeforeCommit\":true}"));
+        var services = new[] { "Engine", "Library", "Traffic" }.Select(n => new ServiceDef { Name = n, Port = 1 })
+            .Concat(new[] { "Remote", "Early" }.Select(n => new ServiceDef { Name = n, Port = 1, Host = "studio-b" }));
 
         var rows = BuildStatus.Services(services, reading, d => GitView.FromGitDir(d)!);
-        Assert.Equal(["OK", "RESTART", "DOWN"], rows.Select(r => r.Badge));
+        Assert.Equal(["OK", "RESTART", "DOWN", "AS OF START", "UNKNOWN"], rows.Select(r => r.Badge));
         Assert.Contains("master has moved 1 update(s)", rows[1].Line);
 
         var exe = repo["bin/Player.exe"];

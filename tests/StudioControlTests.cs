@@ -90,6 +90,9 @@ public class StudioControlTests
         Assert.True(forced.Force);
         Assert.Equal(HubVerdict.Queued, (await HubDispatch.SendAsync(client, origin, "tok", forced, () => now)).Verdict);
         Assert.Contains(hub.Seen, s => s.Contains("\"force\":true"));
+        // Were the forced send refused as guarded too, force is not offered again.
+        flow.Answered(guarded, now);
+        Assert.Equal(DispatchFlow.Stage.Answered, flow.Now);
     }
 
     [Fact]

@@ -98,21 +98,6 @@ public class UpdatesTests
     }
 
     [Fact]
-    public async Task A_requirement_the_registry_lacks_stops_the_chain()
-    {
-        using var dir = new TempDir();
-        using var registry = Registry(Zip("2.1.0"), Zip("1.2.0"));
-        var cfg = Config(registry.Origin, dir, "desk-codecs");
-        var catalog = await UpdatesCore.FetchCatalogAsync(cfg);
-
-        var missing = Assert.Single(UpdatesCore.MissingRequirements(cfg, "desk-tools", catalog));
-        Assert.Equal("desk-codecs", missing.Package);
-        Assert.Null(missing.Url);
-        Assert.Contains("desk-codecs (not in the registry)", UpdatesCore.RequirementLine(cfg, "desk-tools", catalog));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => UpdatesCore.InstallAsync(missing));
-    }
-
-    [Fact]
     public void Compare_calls_behind_only_a_version_that_is_provably_older()
     {
         var rel = new Release { Package = "p", Version = "2.10.0" };

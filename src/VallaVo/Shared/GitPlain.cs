@@ -226,12 +226,12 @@ public static class BuildTruth
                 TargetBranch = target?.Branch ?? "", TargetShort = target is { } g ? Short(g.Commit) : "",
                 Line = "running from a WORKTREE, not the main checkout — a ghost (CLAUDE.md rule 8); restart it from the main checkout",
             };
-        // ownVsTarget is consulted only here. "same" counts only with startedBeforeCommit true;
-        // otherwise it falls to unknown.
+        // ownVsTarget is consulted only here. "same" counts only when the service did not start
+        // before its commit (one that did cannot contain it); otherwise it falls to unknown.
         if (target is not { } tgt)
             return ownVsTarget switch
             {
-                "same" when startedBeforeCommit == true => new BuildVerdict
+                "same" when startedBeforeCommit != true => new BuildVerdict
                 {
                     State = BuildState.Unknown, Badge = "AS OF START", BrushKey = "MutedBrush",
                     Line = "matched its target branch WHEN IT STARTED; master is not readable from this machine, so whether it has moved since is not known",
