@@ -16,8 +16,10 @@ namespace VallaVo.Manager;
 
 public partial class MainWindow : Window
 {
-    private SuiteConfig _cfg = new();
-    private string _configPath = "";
+    /// <summary>The config App.OnStartup read (or --config FILE), taken when the window is made, so
+    /// a window opened from a tray start, before the dashboard is shown, has it too.</summary>
+    private readonly SuiteConfig _cfg = App.Config;
+    private readonly string _configPath = App.ConfigPath;
     /// <summary>
     /// Three seconds keeps a hung status request short next to the 5 s poll. A failed or timed-out
     /// request is caught by its caller and treated as offline or as not playing.
@@ -42,9 +44,6 @@ public partial class MainWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        // Must run before BuildUi, which reads _cfg. If loading fails, _cfg stays the empty
-        // default and the window still builds.
-        LoadConfig();
         BuildUi();
 
         // Local-time clock, ticking independently of the 5s status poll.
@@ -165,14 +164,6 @@ public partial class MainWindow : Window
             if (n > 0) UpdatesBtn.Foreground = (Brush)FindResource("AccentInkBrush");
         }
         catch { /* offline — the window itself says so */ }
-    }
-
-    // ---- Config ---------------------------------------------------------
-    private void LoadConfig()
-    {
-        // App.OnStartup has read the file (or --config FILE) and said so when it could not.
-        _cfg = App.Config;
-        _configPath = App.ConfigPath;
     }
 
     private void BuildUi()
@@ -522,22 +513,21 @@ public partial class MainWindow : Window
     }
     private void OnOpenUpdates(object sender, RoutedEventArgs e) => OpenUpdatesWindow();
 
-    // The openers read App's config: a tray start calls them on a dashboard that never loaded.
     public void OpenUpdatesWindow()
     {
-        var win = new UpdatesWindow(App.Config);
+        var win = new UpdatesWindow(_cfg);
         // Recounts after the Updates window closes, since installs may have changed.
         win.Closed += (_, _) => _ = UpdateBadgeAsync();
         ShowOwned(win);
     }
 
-    public void OpenBuildStatusWindow() => ShowOwned(new BuildStatusWindow(App.Config));
+    public void OpenBuildStatusWindow() => ShowOwned(new BuildStatusWindow(_cfg));
 
     /// <summary>One Studio Control window at a time: a second request brings the open one forward.</summary>
     public void OpenStudioControlWindow()
     {
         if (_control != null) { _control.Activate(); return; }
-        _control = new StudioControlWindow(App.Config);
+        _control = new StudioControlWindow(_cfg);
         _control.Closed += (_, _) => _control = null;
         ShowOwned(_control);
     }
