@@ -358,6 +358,9 @@ public partial class App : Application
             // (uint)-1 attaches to the parent process's console, so a console that launched this
             // windowed app sees the report. Failure is ignored.
             AttachConsole(unchecked((uint)-1));
+            // The writer restored above was made before the console was attached (a null writer
+            // in a windowed process), so the report goes to a writer on the attached output.
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
             Console.Write(txt);
             Console.Out.Flush();
         }

@@ -106,7 +106,7 @@ public sealed class HubDjb
     public bool HasTraffic { get; set; }
     public string TrafficFile { get; set; } = "";
 
-    public double TrafficAgeDays { get; set; }
+    public double? TrafficAgeDays { get; set; }
     public double? LibraryCount { get; set; }
 
     /// <summary>The processes the hub's own process scan names, and whether each is running.</summary>
@@ -544,9 +544,8 @@ public sealed class HubStateDoc
         {
             r.HasTraffic = true;
             r.TrafficFile = J.Str(tr, "file");
-            // A missing or non-numeric ageDays reads as 0. That is indistinguishable from a
-            // traffic file reported as zero days old.
-            r.TrafficAgeDays = J.Num(tr, "ageDays") ?? 0;
+            // A missing or non-numeric ageDays stays null: the age is not known.
+            r.TrafficAgeDays = J.Num(tr, "ageDays");
         }
         if (J.Obj(d, "processes") is { } p)
             foreach (var kv in p.EnumerateObject()) r.Processes.Add(new(kv.Name, kv.Value.ValueKind == JsonValueKind.True));

@@ -54,11 +54,14 @@ public static class LogIntegrityView
         // Every Ok reading gets the fingerprint "ok", so clean readings form one subject whatever
         // their dates or counts.
         var fingerprint = healthy ? $"{ie(r.Today)}|{ie(r.Tomorrow)}" : "ok";
-        // The finding line: a critical day wins, today before tomorrow.
+        // The finding line: a critical day wins, then an alerting day, then a day with findings,
+        // today before tomorrow each time.
         var leadDay = r.Today is { Alert: true, Crit: > 0 } ? r.Today
                     : r.Tomorrow is { Alert: true, Crit: > 0 } ? r.Tomorrow
                     : r.Today is { Alert: true } ? r.Today
-                    : r.Tomorrow is { Alert: true } ? r.Tomorrow : null;
+                    : r.Tomorrow is { Alert: true } ? r.Tomorrow
+                    : r.Today is { State: "findings" } ? r.Today
+                    : r.Tomorrow is { State: "findings" } ? r.Tomorrow : null;
         var title = !healthy ? "Log entries are all accounted for"
             : r.NotifyLevel == NotifyLevel.Critical
                 ? "UNAUTHORIZED change to " + (leadDay == r.Today ? "TODAY's" : "tomorrow's") + " log"

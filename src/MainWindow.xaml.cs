@@ -162,6 +162,7 @@ public partial class MainWindow : Window
             var n = catalog.Count(r => UpdatesCore.UpdateAvailable(r, UpdatesCore.Detect(_cfg.Updates, r.Package)));
             UpdatesBtn.Content = n > 0 ? $"Updates ({n})" : "Updates";
             if (n > 0) UpdatesBtn.Foreground = (Brush)FindResource("AccentInkBrush");
+            else UpdatesBtn.ClearValue(ForegroundProperty);
         }
         catch { /* offline — the window itself says so */ }
     }

@@ -201,7 +201,7 @@ public static class ManagerSettings
             if (d.ReadOnly != null) { res.Problems.Add((path, $"\"{d.Label}\" is read-only here: " + d.ReadOnly)); continue; }
             // A null text (use the default) is always counted as a change, even when the key is
             // absent already.
-            if (text == null) { Set(root, path, null); res.Changed.Add(path); continue; }
+            if (text == null) { try { Set(root, path, null); res.Changed.Add(path); } catch (Exception ex) { res.Problems.Add((path, ex.Message)); } continue; }
             var p = Parse(d, text);
             if (!p.Ok) { res.Problems.Add((path, $"\"{d.Label}\" {p.Error}")); continue; }
             var same = Get(root, path);
@@ -276,8 +276,9 @@ public static class ManagerSettings
         // Written as UTF-8 with no BOM.
         File.WriteAllText(temp, text, new UTF8Encoding(false));
         // Runs only after the backup, so a failure before this line leaves the original file in
-        // place.
-        File.Move(temp, file, overwrite: true);
+        // place. A failed move deletes the temp file before the failure goes on to the caller.
+        try { File.Move(temp, file, overwrite: true); }
+        catch { File.Delete(temp); throw; }
         return backup;
     }
 

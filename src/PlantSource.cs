@@ -39,14 +39,14 @@ public static class PlantSource
     /// <summary>Resolve the list to draw against: the registry if it has machines, else the own list.</summary>
     public static View Resolve(PlantRegistryReading? r, PlantConfig? own)
     {
-        // With no own config there is nothing to fall back on: an empty list, no words, and the
-        // fixed signature "none" so the view still has a stable redraw key.
-        if (own is null)
+        // With no own config and no registry to draw there is nothing to fall back on: an empty
+        // list, no words, and the fixed signature "none" so the view still has a stable redraw key.
+        if (own is null && r is not { Reachable: true, Set: true })
             return new View([], false, "", "MutedBrush", "none");
 
-        // A config without a Machines array counts as an empty list, so the fallback and the id
-        // lookup below never see null.
-        var mine = own.Machines ?? [];
+        // A missing config, or one without a Machines array, counts as an empty list, so the
+        // fallback and the id lookup below never see null.
+        var mine = own?.Machines ?? [];
         View Own(string why, string brush) => new(mine, false,
             "Machines: this desk's own list (manager-config.json) - " + why, brush, Sig(mine, false));
 

@@ -248,9 +248,9 @@ public static class StudioControlView
         card.Facts.Add(MusicLog(d));
         // The label shows the traffic file name up to its first underscore. Ages below 1.2 days
         // read "fresh". From 1.2 up to 8 days the age shows as rounded days with no tone, e.g. 2.5
-        // gives "3d old". Only ages above 8 days warn.
+        // gives "3d old". Only ages above 8 days warn. An unknown age reads "—".
         card.Facts.Add(new($"TRAFFIC ({(d.HasTraffic ? d.TrafficFile.Split('_')[0] : "—")})",
-            d.HasTraffic ? (d.TrafficAgeDays < 1.2 ? "fresh" : JsRound(d.TrafficAgeDays).ToString(Inv) + "d old") : "—",
+            d.HasTraffic && d.TrafficAgeDays is { } age ? (age < 1.2 ? "fresh" : JsRound(age).ToString(Inv) + "d old") : "—",
             d.HasTraffic && d.TrafficAgeDays > 8 ? "warn" : ""));
         // Thousands separators stay en-US ("12,345 files") whatever the UI culture.
         card.Facts.Add(new("LIBRARY (JBMusic)", d.LibraryCount is { } lc ? lc.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("en-US")) + " files" : "…"));

@@ -15,6 +15,7 @@ public class MonitorTests
         Assert.True(r.Reachable && r.Set);
         Assert.Equal(new PlantRegistryReading.Machine("studio-a", "Studio A", "on air", "10.0.0.21", "", "active", "STUDIO-A"), r.Machines[0]);
         Assert.Equal("", r.Machines[1].Host);
+        Assert.Equal(["studio-a", "prod-1"], PlantSource.Resolve(r, null).Machines.Select(m => m.Id));
 
         var notRegistry = PlantRegistryReading.Parse("""{"state":"ok"}""", T0);
         Assert.False(notRegistry.Reachable);
@@ -116,6 +117,8 @@ public class MonitorTests
         var subjects = SuiteSubjects.From(air).ToDictionary(s => s.Key);
         Assert.Equal(NotifyLevel.Warn, subjects[LogDiffView.SubjectKey].Level);
         Assert.Equal(NotifyLevel.Critical, subjects["log:integrity"].Level);
+        var todayToReview = LogIntegrityReading.Parse("""{"state":"findings","level":"warning","today":{"state":"findings","warn":1,"text":"1 to review"},"tomorrow":{"state":"ok"}}""", now);
+        Assert.Equal("A log change to review (today)", LogIntegrityView.Subject(todayToReview)!.Title);
         Assert.Equal("failed", TomorrowLogView.View(TomorrowLogProbe.Demo("tomorrow-failed", now)).title);
 
         var healthy = new SuiteReading { LogDiff = LogDiffProbe.Demo("anything", now), Integrity = LogIntegrityProbe.Demo("anything", now) };
