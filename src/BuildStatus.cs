@@ -5,7 +5,7 @@ using VallaVo.Shared;
 
 namespace VallaVo.Manager;
 
-/// <summary>Build status (SPEC-build-status.md): which code runs behind every
+/// <summary>Build status: which code runs behind every
 /// service, every app exe and this Manager, judged against the master ref of
 /// the checkout it was built from.</summary>
 public static class BuildStatus
@@ -167,7 +167,7 @@ public static class BuildStatus
             var raw = v.ProductVersion ?? v.FileVersion ?? "";
             version = raw;
             // "1.2.3+abc123" becomes "1.2.3". A '+' at position 0 leaves the raw string.
-            var plus = raw.IndexOf('+');       // SourceRevisionId builds carry a sha after + (Bible §10)
+            var plus = raw.IndexOf('+');       // SourceRevisionId builds carry a sha after +
             if (plus > 0) version = raw[..plus];
         }
         catch { }

@@ -8,7 +8,7 @@ using VallaVo.Shared;
 
 namespace VallaVo.Manager;
 
-/// <summary>SPEC-build-status.md — Build status.</summary>
+/// <summary>The Build status window.</summary>
 public partial class BuildStatusWindow : Window
 {
     private readonly SuiteConfig _cfg;

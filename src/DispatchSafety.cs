@@ -9,7 +9,7 @@ public enum DispatchKind { Command, Claude }
 public enum HubVerdict { Queued, Guarded, Denied, Rejected, BadRequest, Unexpected, NoAnswer }
 
 /// <summary>
-/// Phase W6: one dispatch a human has <b>filled in and reviewed</b>. Exactly one human action
+/// One dispatch a human has <b>filled in and reviewed</b>. Exactly one human action
 /// makes one request: <c>POST /api/agent/&lt;id&gt;/command</c> carrying
 /// <c>{"cmd": "&lt;command id&gt;"}</c>, or <c>POST /api/agent/&lt;id&gt;/claude</c> carrying the prompt.
 /// </summary>

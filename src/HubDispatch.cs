@@ -10,7 +10,7 @@ using System.Threading;
 namespace VallaVo.Manager;
 
 /// <summary>
-/// The Studio-Control command path (Phase W6): sending a whitelisted command, or a Claude task, to
+/// The Studio-Control command path: sending a whitelisted command, or a Claude task, to
 /// an agent through the hub (<c>/api/agent/&lt;id&gt;/command</c> and <c>/api/agent/&lt;id&gt;/claude</c>).
 ///
 /// <para>

@@ -5,8 +5,6 @@ namespace VallaVo.Manager;
 ///
 /// Resolution is computed once, where the config is read, and travels with the JSON.
 /// The UI asks this object instead of rediscovering the rule.
-///
-/// Plan: <c>Studio-Hub/Docs/CONFIG-SCHEMA.md § "One file, all machines"</c>.
 /// </summary>
 public sealed record MachineResolution(
     bool HasSections,   // false = no machines block: the shared top level applies to every machine

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace VallaVo.Manager;
 
 /// <summary>
-/// The plant manifest (machine.json.plan § plant.*): the Studio Hub this Manager reports to,
+/// The plant manifest (plant.*): the Studio Hub this Manager reports to,
 /// the per-POLL timeout, and the roster of machines whose dialogs it simulates.
 ///
 /// Plant mode is ABSENT in the classic per-machine manager and present only in the commissioning console.
@@ -51,7 +51,7 @@ public sealed class PlantMachineDef
 
     /// <summary>
     /// Back-compat: the pre-contract shape was one "host" per (machine, network).
-    /// Read it as lan when lan is absent (machine.json.plan back-compat note).
+    /// Read it as lan when lan is absent.
     /// NEVER write it.
     /// </summary>
     public string? Host { get; set; }
