@@ -210,7 +210,7 @@ public sealed class DispatchFlow
         Now = Stage.Idle;
         // Reset leaves Last and ArmedAt in place. Expired stays false anyway because the stage is
         // Idle.
-        Pending = null!;
+        Pending = null;
         GuardProc = "";
         GuardLive = false;
         MachineConfirm = false;

@@ -478,7 +478,7 @@ public partial class MainWindow : Window
             else { label = $"ENGINE{ver} — ON AIR"; color = "GoodBrush"; }
             EngineDot.Fill = (Brush)FindResource(color);
             EngineStateText.Text = label;
-            EngineStateText.Foreground = (Brush)FindResource(color == "GoodBrush" ? "GoodBrush" : color == "WarnBrush" ? "WarnBrush" : "CritBrush");
+            EngineStateText.Foreground = (Brush)FindResource(color);
         }
         catch
         {

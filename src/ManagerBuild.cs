@@ -54,8 +54,8 @@ public static class ManagerBuild
         BuiltAt = built;
 
         // Git first; build-stamp.json only when there is no .git.
-        var commit = ""; var branch = ""; var target = "";
-        var targetSha = ""; string consulted = ""; string firstBranch = "";
+        var commit = ""; var branch = "";
+        var targetSha = ""; string consulted = "";
         var checkout = ""; bool wt = false;
         string reason = "";
         string gitDir = ""; string commonDir = "";   // the .git of the checkout this build came from

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using VallaVo.Manager;
-
 namespace VallaVo.Manager;
 
 /// <summary>

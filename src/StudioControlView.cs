@@ -115,7 +115,7 @@ public static class StudioControlView
 
     // ISO → epoch ms
     static double? IsoMs(string? iso) =>
-        DateTimeOffset.TryParse(iso ?? "", Inv, System.Globalization.DateTimeStyles.AssumeUniversal, out var d) ? d.ToUnixTimeMilliseconds() : (double?)null;
+        DateTimeOffset.TryParse(iso ?? "", Inv, System.Globalization.DateTimeStyles.AssumeUniversal, out var d) ? d.ToUnixTimeMilliseconds() : null;
 
     // Parse the music-log start stamp into a local-time DateTime. An explicit
     // offset in the stamp gives the absolute instant; a stamp without one is
@@ -244,7 +244,7 @@ public static class StudioControlView
         card.Facts.Add(new("DJB VERSION", d.Version.Length > 0 ? d.Version : "—"));
         // Age is measured against the hub's own Meta.Now, not this machine's clock, so clock skew
         // between the two machines does not shift "LAST DJB ACTIVITY".
-        card.Facts.Add(new("LAST DJB ACTIVITY", Ago(d.LastActivityAt is { } lav ? s.Meta.Now - lav : (double?)null)));
+        card.Facts.Add(new("LAST DJB ACTIVITY", Ago(d.LastActivityAt is { } lav ? s.Meta.Now - lav : null)));
         card.Facts.Add(MusicLog(d));
         // The label shows the traffic file name up to its first underscore. Ages below 1.2 days
         // read "fresh". From 1.2 up to 8 days the age shows as rounded days with no tone, e.g. 2.5
@@ -272,7 +272,7 @@ public static class StudioControlView
         if (st.Ok == false)
         {
             sv.Error = st.Label + ": " + (st.Error.Length > 0 ? st.Error : "unreachable");
-            sv.ErrorChips.Add(new("last OK " + Ago(st.LastOkAt is { } ok ? s.Meta.Now - ok : (double?)null)));
+            sv.ErrorChips.Add(new("last OK " + Ago(st.LastOkAt is { } ok ? s.Meta.Now - ok : null)));
             return sv;
         }
         if (st.Sources.Count == 0)
@@ -347,7 +347,7 @@ public static class StudioControlView
                 string.Join(", ", y.NextJobs)));
         }
         if (y.HasLastPlacement)
-            v.Chips.Add(new("last placed " + Ago(IsoMs(y.LastPlacementAt) is { } pl ? s.Meta.Now - pl : (double?)null) + " · " + y.LastPlacementName, "", y.LastPlacementDest));
+            v.Chips.Add(new("last placed " + Ago(IsoMs(y.LastPlacementAt) is { } pl ? s.Meta.Now - pl : null) + " · " + y.LastPlacementName, "", y.LastPlacementDest));
         // Rows list in a fixed order: LATE, then OTHER PATH, then FAILED or REFUSED.
         foreach (var r in y.Late)
             v.Rows.Add(new("LATE", "crit", r.Name, r.Id, r.Cart.Length > 0 ? "cart " + r.Cart : "",
@@ -509,7 +509,7 @@ public static class StudioControlView
         };
         // The push line appears only when Ok holds a value.
         if (s.NowPlayingPush is { Ok: { } ok } push)
-            fl.Add("website now-playing push " + (!ok ? "FAILING: " + push.Error : "ok " + Ago(push.At is { } pa ? s.Meta.Now - pa : (double?)null)));
+            fl.Add("website now-playing push " + (!ok ? "FAILING: " + push.Error : "ok " + Ago(push.At is { } pa ? s.Meta.Now - pa : null)));
         return fl;
     }
 }

@@ -59,7 +59,7 @@ public sealed class HubResult
     public string Err { get; set; } = "";
 
     // Identity of one attempt: cmd, outcome, time and error together.
-    public string Signature => $"{Cmd}|{(Ok == true ? 1 : 0)}|{At}|{Err}";
+    public string Signature => $"{Cmd}|{(Ok ? 1 : 0)}|{At}|{Err}";
 }
 
 public sealed class HubJob
@@ -93,7 +93,7 @@ public sealed class HubAgent
     public double? CpuPct       { get; set; }
     public double? MemPct       { get; set; }
     /// <summary>Watched processes by name, with whether each is wanted running.</summary>
-    public List<System.Collections.Generic.KeyValuePair<string, bool>> Watch { get; } = new();
+    public List<KeyValuePair<string, bool>> Watch { get; } = new();
 
     /// <summary>The watch entry's own wanted-running flag for this process, or null when the
     /// agent did not list it.</summary>

@@ -22,8 +22,6 @@ public sealed partial class SuiteMonitor
             SyncReading? prev = null;
             // A missing or null dictionary gives a null previous reading.
             previous?.TryGetValue(svc.Name, out prev);
-            var capturedSvc = svc;
-            var capturedPrev = prev;
             list.Add((
                 svc.Name,
                 Task.Run(async () =>
@@ -32,7 +30,7 @@ public sealed partial class SuiteMonitor
                     {
                         // The timestamp is taken when the task runs, not when it is queued.
                         return await SyncProbe.ReadAsync(
-                            http, capturedSvc, capturedPrev, System.DateTime.UtcNow, SyncDefaults.LedgerLines);
+                            http, svc, prev, System.DateTime.UtcNow, SyncDefaults.LedgerLines);
                     }
                     catch (System.Exception ex)
                     {

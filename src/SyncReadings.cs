@@ -48,7 +48,7 @@ public sealed class SyncReading
     /// Must match the ask made by the probe; LedgerTruncated compares the ledger's count against
     /// it.
     /// </summary>
-    public int LedgerRequested { get; init; } = 1000;
+    public int LedgerRequested { get; init; } = SyncDefaults.LedgerLines;
 
     /// <summary>The soonest enabled job, or null when none is due.</summary>
     public SyncPoint? NextDue { get; init; }
@@ -318,7 +318,7 @@ public sealed class SyncProbeResult
     /// Stays 1000 unless an object initializer sets it; init-only, so it is fixed after
     /// construction.
     /// </summary>
-    public int LedgerRequested { get; init; } = 1000;
+    public int LedgerRequested { get; init; } = SyncDefaults.LedgerLines;
 }
 
 /// <summary>
@@ -328,7 +328,7 @@ public sealed class SyncProbeResult
 public static class SyncProbe
 {
     public static async Task<SyncReading> ReadAsync(System.Net.Http.HttpClient http, ServiceDef svc,
-        SyncReading? previous, DateTime nowUtc, int ledgerLines = 1000)
+        SyncReading? previous, DateTime nowUtc, int ledgerLines = SyncDefaults.LedgerLines)
     {
         var api = SyncDefaults.ApiBaseFor(svc);
         string? body = null, err = null;
