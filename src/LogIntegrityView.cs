@@ -41,7 +41,7 @@ public static class LogIntegrityView
 
     // The fingerprint identifies WHICH findings are being announced (per-date counts, not just states), so
     // a different problem, or the same one with a different count, is a new subject and a fresh balloon.
-    internal static string ie(IntegrityDayBrief? d)
+    internal static string DayFingerprint(IntegrityDayBrief? d)
         => d is null ? "-" : $"{d.Date}:{d.State}:{d.Crit}:{d.Warn}:{d.Level}";
 
     public static NotifySubject? Subject(LogIntegrityReading? r)
@@ -50,10 +50,10 @@ public static class LogIntegrityView
         // "ok" is the only Ok the tray may say about this surface; an unchecked reading says nothing at all.
         if (r.State == "unchecked") return null;
         // True for Warn or Critical. The title, body and fingerprint all branch on it.
-        var healthy = r.NotifyLevel != NotifyLevel.Ok;
+        var problem = r.NotifyLevel != NotifyLevel.Ok;
         // Every Ok reading gets the fingerprint "ok", so clean readings form one subject whatever
         // their dates or counts.
-        var fingerprint = healthy ? $"{ie(r.Today)}|{ie(r.Tomorrow)}" : "ok";
+        var fingerprint = problem ? $"{DayFingerprint(r.Today)}|{DayFingerprint(r.Tomorrow)}" : "ok";
         // The finding line: a critical day wins, then an alerting day, then a day with findings,
         // today before tomorrow each time.
         var leadDay = r.Today is { Alert: true, Crit: > 0 } ? r.Today
@@ -62,11 +62,11 @@ public static class LogIntegrityView
                     : r.Tomorrow is { Alert: true } ? r.Tomorrow
                     : r.Today is { State: "findings" } ? r.Today
                     : r.Tomorrow is { State: "findings" } ? r.Tomorrow : null;
-        var title = !healthy ? "Log entries are all accounted for"
+        var title = !problem ? "Log entries are all accounted for"
             : r.NotifyLevel == NotifyLevel.Critical
                 ? "UNAUTHORIZED change to " + (leadDay == r.Today ? "TODAY's" : "tomorrow's") + " log"
                 : "A log change to review (" + (leadDay == r.Today ? "today" : "tomorrow") + ")";
-        var body = !healthy
+        var body = !problem
             ? "Every change to today's and tomorrow's logs is an audited, signed-in edit again."
             : (leadDay?.Text ?? r.Text) + " - see the Log editor's Unauthorized tab.";
         // The key is fixed and undated, so successive readings stay one subject and only the

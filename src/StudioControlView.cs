@@ -254,8 +254,8 @@ public static class StudioControlView
             d.HasTraffic && d.TrafficAgeDays > 8 ? "warn" : ""));
         // Thousands separators stay en-US ("12,345 files") whatever the UI culture.
         card.Facts.Add(new("LIBRARY (JBMusic)", d.LibraryCount is { } lc ? lc.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("en-US")) + " files" : "…"));
-        foreach (var (name, on2) in d.Processes)
-            card.ProcChips.Add(new((name.EndsWith(".exe", StringComparison.Ordinal) ? name[..^4] : name) + (on2 ? " ●" : " ✕"), on2 ? "good" : "crit"));
+        foreach (var (name, on) in d.Processes)
+            card.ProcChips.Add(new((name.EndsWith(".exe", StringComparison.Ordinal) ? name[..^4] : name) + (on ? " ●" : " ✕"), on ? "good" : "crit"));
         if (s.Sync is { } sch)
             card.ProcChips.Add(new("Sync " + (sch.Reachable != true ? (sch.Reachable == false ? "✕" : "…") : "● " + sch.Mode.ToLowerInvariant()),
                 sch.Reachable != true ? (sch.Reachable == false ? "crit" : "") : "good", "AirSuite Sync " + sch.Url));
@@ -433,8 +433,8 @@ public static class StudioControlView
         var hm = new ScMachine { Id = m.Id, AgentId = m.AgentId, Name = m.Name, Critical = m.Critical, Self = m.Self,
             Pill = Pill(m.Status), Role = m.Role,
             StateChip = "state " + (m.LastChange is { } lc ? "since " + Ago(s.Meta.Now - lc).Replace(" ago", "") : "steady") };
-        if (m.Office.Length > 0) { var (t0, tone0) = Latency(m.OfficePing); hm.Nets.Add(new("LAN", m.Office, t0, tone0)); }
-        if (m.Aoip.Length > 0) { var (t1, tone1) = Latency(m.AoipPing); hm.Nets.Add(new("AOIP", m.Aoip, t1, tone1)); }
+        if (m.Office.Length > 0) { var (t, tone) = Latency(m.OfficePing); hm.Nets.Add(new("LAN", m.Office, t, tone)); }
+        if (m.Aoip.Length > 0) { var (t, tone) = Latency(m.AoipPing); hm.Nets.Add(new("AOIP", m.Aoip, t, tone)); }
         // Without an agent id the tile ends after its network rows.
         if (m.AgentId.Length == 0) return hm;
         var ag = m.Agent;

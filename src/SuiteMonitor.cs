@@ -208,8 +208,8 @@ public sealed partial class SuiteMonitor
                 try
                 {
                     // A failure to write the trace is swallowed so the reading is still published.
-                    var tempFail = Path.Combine(Path.GetTempPath(), "bcm-trace.log");
-                    File.AppendAllText(tempFail, $"{now:HH:mm:ss.fff} plant poll FAILED url={url} :: {reading.Error}{System.Environment.NewLine}");
+                    var trace = Path.Combine(Path.GetTempPath(), "bcm-trace.log");
+                    File.AppendAllText(trace, $"{now:HH:mm:ss.fff} plant poll FAILED url={url} :: {reading.Error}{System.Environment.NewLine}");
                 }
                 catch
                 {
@@ -343,13 +343,13 @@ public sealed partial class SuiteMonitor
 
             // Engine status, only when a service has a status URL: an
             // unreadable feed marks the engine unreachable rather than idle.
-            var exportIdleSvc = _cfg.Services.FirstOrDefault(s => !string.IsNullOrEmpty(s.StatusUrl));
+            var engineSvc = _cfg.Services.FirstOrDefault(s => !string.IsNullOrEmpty(s.StatusUrl));
             // Only the first service with a status URL is read.
-            if (exportIdleSvc != null)
+            if (engineSvc != null)
             {
                 try
                 {
-                    var body = await _http.GetStringAsync(exportIdleSvc.StatusUrl!);
+                    var body = await _http.GetStringAsync(engineSvc.StatusUrl!);
                     r.Engine = EngineReading.Parse(body);
                     // A body that does not parse counts as unreachable, not idle.
                     r.EngineUnreachable = r.Engine is null;
@@ -360,11 +360,11 @@ public sealed partial class SuiteMonitor
                 }
             }
 
-            foreach (var (name, write) in syncReads)
+            foreach (var (name, read) in syncReads)
             {
                 // These tasks never fault, because StartSyncReads turns any exception into an
                 // unreachable reading.
-                var state = await write;
+                var state = await read;
                 // The reading is kept so the next pass can hand it to SyncProbe as the previous
                 // one.
                 _syncPrev[name] = state;

@@ -31,7 +31,7 @@ namespace VallaVo.Manager
             {
                 lines.Add(new SyncLine(
                     (r.Error ?? "not answering") + $" on :{port}" +
-                    (r.LastContactUtc is { } c0 ? " · last good read " + When(c0, nowUtc, true) : ""),
+                    (r.LastContactUtc is { } c ? " · last good read " + When(c, nowUtc, true) : ""),
                     "MutedBrush", true));
                 tip.AppendLine();
                 tip.AppendLine("DOWN. Nothing carts-related is known while it is down: placements");
@@ -59,7 +59,7 @@ namespace VallaVo.Manager
                 lines.Add(new SyncLine(
                     "not answering /api/status since " + When(r.NotAnsweringSinceUtc ?? r.AtUtc, nowUtc, true) +
                     $" ({r.Error ?? "no answer"}); the port is open" +
-                    (r.LastContactUtc is { } c1 ? " — figures below are from " + When(c1, nowUtc, true) : ""),
+                    (r.LastContactUtc is { } c ? " — figures below are from " + When(c, nowUtc, true) : ""),
                     "WarnBrush", true));
             }
             else if (r.Failures.Count > 0)
@@ -138,8 +138,8 @@ namespace VallaVo.Manager
             foreach (var w in r.AtRisk.Take(3))
                 lines.Add(new SyncLine(
                     $"AT RISK: {w.Name}{Cart(w.Cart)} — no mix yet, airs " +
-                    (w.AirAtUtc is { } air0 ? When(air0, nowUtc) : When(w.UntilUtc, nowUtc)) +
-                    $" (in {Span((w.AirAtUtc is { } a2 ? a2 : w.UntilUtc) - nowUtc)})" +
+                    (w.AirAtUtc is { } air ? When(air, nowUtc) : When(w.UntilUtc, nowUtc)) +
+                    $" (in {Span((w.AirAtUtc is { } airAt ? airAt : w.UntilUtc) - nowUtc)})" +
                     Why(w.Reason) + "; last week's mix airs if it does not come",
                     "WarnBrush", true));
             // Only three at-risk lines are listed. The rest are counted, so the panel stays short.
@@ -161,7 +161,7 @@ namespace VallaVo.Manager
                 lines.Add(new SyncLine(
                     (others.Count > 0
                         ? $"waiting for {others.Count} mix(es) — next air {others[0].Name} " +
-                          (others[0].AirAtUtc is { } air2 ? When(air2, nowUtc) : When(others[0].UntilUtc, nowUtc))
+                          (others[0].AirAtUtc is { } air ? When(air, nowUtc) : When(others[0].UntilUtc, nowUtc))
                         : "no mix outstanding") +
                     (r.Watching > 0 ? $" · watching {r.Watching} for a re-upload until air" : ""),
                     "MutedBrush", true));
@@ -170,15 +170,15 @@ namespace VallaVo.Manager
             {
                 // The first failure is reported as the latest one, which assumes Failures arrives
                 // newest first, as the tooltip heading says.
-                var f0 = r.Failures[0];
-                int refused0 = r.Refused;
-                int failed0 = r.Failures.Count - refused0;
-                string kind = failed0 > 0 && refused0 > 0
-                    ? $"{failed0} failed, {refused0} refused"
-                    : failed0 > 0 ? $"{failed0} failed" : $"{refused0} refused";
+                var latest = r.Failures[0];
+                int refused = r.Refused;
+                int failed = r.Failures.Count - refused;
+                string kind = failed > 0 && refused > 0
+                    ? $"{failed} failed, {refused} refused"
+                    : failed > 0 ? $"{failed} failed" : $"{refused} refused";
                 lines.Add(new SyncLine(
-                    $"{kind} in 24 h — latest {f0.Name}{Cart(f0.Cart)} {When(f0.AtUtc, nowUtc)}: {f0.Reason}" +
-                    (f0.PlacedSince ? " (ran clean since)" : "") +
+                    $"{kind} in 24 h — latest {latest.Name}{Cart(latest.Cart)} {When(latest.AtUtc, nowUtc)}: {latest.Reason}" +
+                    (latest.PlacedSince ? " (ran clean since)" : "") +
                     (r.Failures.Count > 1 ? $"; +{r.Failures.Count - 1} more" : ""),
                     "WarnBrush", true));
             }

@@ -181,7 +181,7 @@ public static class TrafficReadinessView
         // warning, plus no tomorrow, gives "d:markers:3::warning|-".
         var identity = lvl == NotifyLevel.Ok
             ? "ok"
-            : nk(r.Today) + "|" + nk(r.Tomorrow);
+            : DayIdentity(r.Today) + "|" + DayIdentity(r.Tomorrow);
         // Today wins when both days alert.
         var day = r.Today is { Alert: true } ? r.Today : r.Tomorrow is { Alert: true } ? r.Tomorrow : null;
         var title = lvl == NotifyLevel.Ok ? "DJB traffic is imported"
@@ -196,7 +196,7 @@ public static class TrafficReadinessView
             NotifyAction.OpenDashboard);
     }
 
-    internal static string nk(TrafficDayBrief? d) => d is null
+    internal static string DayIdentity(TrafficDayBrief? d) => d is null
         ? "-" : $"{d.Date}:{d.State}:{d.Markers}:{d.NoTitle}:{d.Level}";
 }
 
