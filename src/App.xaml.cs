@@ -96,8 +96,8 @@ public partial class App : Application
             if (a == "--control-script") ControlScriptPath = next;
             if (a == "--snapshot-settings") SnapshotSettingsPath = next;
             if (a == "--settings-edit") SnapshotSettingsEdits.Add(next);
-            // Two flags are read on this line: --settings-scroll and --theme.
-            if (a == "--settings-scroll") SnapshotSettingsScroll = next;            if (a == "--theme") SnapshotTheme = next;
+            if (a == "--settings-scroll") SnapshotSettingsScroll = next;
+            if (a == "--theme") SnapshotTheme = next;
             if (a == "--config") ConfigOverride = next;
             if (a == "--install") installPkg = next;
             if (a == "--with-requirements") withRequirements = true;
